@@ -234,6 +234,7 @@ namespace UruNetBridge
                     while (isRunning && client.Connected)
                     {
                         string msg = ReadWsText(stream);
+                        if (msg == null) break; // El navegador cerró la conexión
                         if (!string.IsNullOrEmpty(msg))
                         {
                             ProcessFrontendMessage(stream, msg);
