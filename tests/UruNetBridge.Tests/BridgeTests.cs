@@ -34,9 +34,12 @@ namespace UruNetBridge.Tests
         public async Task ConnectGetsSensorStatus()
         {
             using var bridge = new Bridge();
-            JsonElement status = await Bridge.Receive(await bridge.Connect());
+            JsonElement status = await Bridge.Receive(await bridge.Connect("http://localhost:5173"));
             Assert.Equal("SENSOR_STATUS", status.GetProperty("type").GetString());
             Assert.True(status.GetProperty("connected").GetBoolean());
+
+            // Una página de otro sitio abierta en el navegador no llega a conectarse
+            await Assert.ThrowsAsync<WebSocketException>(() => bridge.Connect("http://example.com"));
         }
 
         [Fact]
@@ -168,10 +171,11 @@ namespace UruNetBridge.Tests
             }
         }
 
-        public async Task<ClientWebSocket> Connect()
+        public async Task<ClientWebSocket> Connect(string origin = null)
         {
             WaitFor("[WS] Servidor WebSocket escuchando");
             var ws = new ClientWebSocket();
+            if (origin != null) ws.Options.SetRequestHeader("Origin", origin);
             clients.Add(ws);
             await ws.ConnectAsync(new Uri("ws://localhost:8080"), Timeout());
             return ws;

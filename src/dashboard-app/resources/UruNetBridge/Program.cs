@@ -218,7 +218,8 @@ namespace UruNetBridge
                 int bytesRead = stream.Read(buffer, 0, buffer.Length);
                 string request = Encoding.UTF8.GetString(buffer, 0, bytesRead);
 
-                if (request.StartsWith("GET"))
+                // Solo se aceptan páginas de este equipo: otra web abierta en el navegador no recibe huellas
+                if (request.StartsWith("GET") && IsLocalOrigin(request))
                 {
                     // Handshake
                     DoHandshake(stream, request);
@@ -348,6 +349,20 @@ namespace UruNetBridge
 
             byte[] responseBytes = Encoding.UTF8.GetBytes(response);
             stream.Write(responseBytes, 0, responseBytes.Length);
+        }
+
+        // Los navegadores envían Origin; un cliente sin Origin no es una página web
+        private static bool IsLocalOrigin(string request)
+        {
+            foreach (var line in request.Split('\n'))
+            {
+                if (line.StartsWith("Origin:", StringComparison.OrdinalIgnoreCase))
+                {
+                    Uri origin;
+                    return Uri.TryCreate(line.Substring(7).Trim(), UriKind.Absolute, out origin) && origin.IsLoopback;
+                }
+            }
+            return true;
         }
 
         private static string ReadWsText(NetworkStream stream)
