@@ -134,8 +134,8 @@ namespace UruNetBridge
                         
                         if (fmdResult.ResultCode == Constants.ResultCode.DP_SUCCESS)
                         {
-                            string xsd = Fmd.SerializeXml(fmdResult.Data);
-                            string fmdBase64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(xsd));
+                            string xml = Fmd.SerializeXml(fmdResult.Data);
+                            string fmdBase64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(xml));
                             
                             Console.WriteLine(" -> Plantilla generada exitosamente. Emitiendo por WebSocket...");
                             BroadcastFingerprint(fmdBase64);
@@ -271,8 +271,8 @@ namespace UruNetBridge
 
                     // Deserializar huella del lector actual
                     byte[] targetBytes = Convert.FromBase64String(targetTemplate);
-                    string targetXsd = Encoding.UTF8.GetString(targetBytes);
-                    Fmd targetFmd = Fmd.DeserializeXml(targetXsd);
+                    string targetXml = Encoding.UTF8.GetString(targetBytes);
+                    Fmd targetFmd = Fmd.DeserializeXml(targetXml);
 
                     string matchedId = null;
                     int bestScore = 21474; // Valor muy alto para comparaciones
@@ -286,8 +286,8 @@ namespace UruNetBridge
                         try
                         {
                             byte[] bytes = Convert.FromBase64String(tplBase64);
-                            string xsd = Encoding.UTF8.GetString(bytes);
-                            Fmd fmd = Fmd.DeserializeXml(xsd);
+                            string xml = Encoding.UTF8.GetString(bytes);
+                            Fmd fmd = Fmd.DeserializeXml(xml);
 
                             CompareResult matchResult = Comparison.Compare(targetFmd, 0, fmd, 0);
                             if (matchResult.ResultCode == Constants.ResultCode.DP_SUCCESS)
