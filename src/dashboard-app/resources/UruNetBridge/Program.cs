@@ -377,13 +377,11 @@ namespace UruNetBridge
             if (opcode == 8) throw new Exception("Client closed connection");
 
             ulong length = (ulong)(buffer[1] & 0x7F);
-            int offset = 2;
 
             if (length == 126)
             {
                 stream.Read(buffer, 2, 2);
                 length = (ulong)((buffer[2] << 8) + buffer[3]);
-                offset = 4;
             }
             else if (length == 127)
             {
@@ -393,7 +391,6 @@ namespace UruNetBridge
                 {
                     length = (length << 8) | buffer[b];
                 }
-                offset = 10;
             }
 
             byte[] masks = new byte[4];
